@@ -12,7 +12,7 @@ namespace ZendaNor.Client
         public string ServerIp { get; set; } = "203.0.113.10";   // fallback transfer server
         public int ServerPort { get; set; } = 9500;
         public string DownloadPath { get; set; } = DefaultDownloadBase();
-        public AppTheme Theme { get; set; } = AppTheme.DarkMatter;
+        public AppTheme Theme { get; set; } = AppTheme.Dark;
 
         // Display-only UI scale (1.0 = 100%).
         public float FontScale { get; set; } = 1.0f;

@@ -1153,7 +1153,7 @@ namespace ZendaNor.Client
 
             string   filePath  = _selectedFilePath;
             string   recipient = txtRecipient.Text.Trim();
-            EncryptionLevel userLevel = (cmbEncryption.SelectedItem as EncryptionProfile)?.Level ?? EncryptionLevel.Standard;
+            EncryptionLevel userLevel = (cmbEncryption.SelectedItem as EncryptionProfile)?.Level ?? EncryptionLevel.Basic;
             string          levelName = (cmbEncryption.SelectedItem as EncryptionProfile)?.DisplayName ?? userLevel.ToString();
             int      threads   = threadSlider.Value;
 
@@ -1329,11 +1329,11 @@ namespace ZendaNor.Client
         {
             switch (pp.Phase)
             {
-                case PreparePhase.Hash:
+                case PreparePhase.Hashing:
                     SetStatLine("Fingerprinting file (SHA-256)…");
                     break;
 
-                case PreparePhase.Encrypt:
+                case PreparePhase.Encrypting:
                     if (pp.Percent != _lastEncPct)
                     {
                         _lastEncPct = pp.Percent;
@@ -1342,7 +1342,7 @@ namespace ZendaNor.Client
                     }
                     break;
 
-                case PreparePhase.Shard:
+                case PreparePhase.Sharding:
                     SetCurrentProgress(100);
                     if (pp.Percent != _lastOverallPct)
                     {
@@ -1529,6 +1529,7 @@ namespace ZendaNor.Client
 
             _listener = rx;   // promote — confirmed listening
             DirectoryClient.Active?.SetListenPort(_listener.Port);
+            UpnpMapper.EnsureReachable(_listener.Port);
             SetStatus("Online - listening for incoming files on port " + _listener.Port + ".");
         }
 

@@ -1,0 +1,93 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace ZendaNor.Client
+{
+    /// <summary>
+    /// Theme, display size (70% to 200%) and the transfer server's address. OK saves them to the
+    /// config and returns DialogResult.OK, for the caller to apply; Cancel changes nothing.
+    /// </summary>
+    public class SettingsForm : Form
+    {
+        private readonly ClientConfig _config;
+        private readonly ComboBox _cmbTheme;
+        private readonly TrackBar _size;
+        private readonly Label _lblSize, _lblError;
+        private readonly ShardTextBox _txtServerIp, _txtServerPort;
+
+        public SettingsForm(ClientConfig config)
+        {
+            _config = config;
+            ThemePalette p = ThemeManager.Colors;
+            Text = "Settings - ZendaNor";
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            StartPosition = FormStartPosition.CenterParent;
+            MaximizeBox = false;
+            MinimizeBox = false;
+            ShowInTaskbar = false;
+            BackColor = p.Background;
+            ClientSize = new Size(380, 400);
+
+            int x = 20, w = 340, y = 16;
+            Controls.Add(new Label { Text = "Settings", Font = ThemeManager.GetFont(14f, true), ForeColor = p.Accent, BackColor = Color.Transparent, Location = new Point(x, y), Size = new Size(w, 30) });
+            y += 44;
+
+            Controls.Add(Caption("THEME", x, y)); y += 20;
+            _cmbTheme = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = p.Surface, ForeColor = p.TextPrimary, Font = ThemeManager.GetFont(9.5f), Location = new Point(x, y), Width = w };
+            _cmbTheme.Items.AddRange(new object[] { "Dark", "Light", "System" });
+            _cmbTheme.SelectedIndex = (int)config.Theme;
+            Controls.Add(_cmbTheme); y += 40;
+
+            Controls.Add(Caption("DISPLAY SIZE", x, y));
+            _lblSize = new Label { Font = ThemeManager.GetFont(9.5f, true), ForeColor = p.Accent, BackColor = Color.Transparent, TextAlign = ContentAlignment.MiddleRight, Location = new Point(x + w - 80, y - 2), Size = new Size(80, 20) };
+            Controls.Add(_lblSize); y += 20;
+            _size = new TrackBar { Minimum = 7, Maximum = 20, TickFrequency = 1, BackColor = p.Background, Location = new Point(x, y), Size = new Size(w, 36) };
+            _size.Value = Math.Max(7, Math.Min(20, (int)Math.Round(config.FontScale * 10f)));
+            _size.ValueChanged += (s, e) => ShowSize();
+            Controls.Add(_size); y += 50;
+            ShowSize();
+
+            Controls.Add(Caption("TRANSFER SERVER ADDRESS", x, y)); y += 20;
+            _txtServerIp = new ShardTextBox { Placeholder = "Empty: ask the registry", Text = config.ServerIp, Location = new Point(x, y), Size = new Size(w - 98, 34) };
+            _txtServerPort = new ShardTextBox { Placeholder = "Port", Text = config.ServerPort.ToString(), Location = new Point(x + w - 90, y), Size = new Size(90, 34) };
+            Controls.Add(_txtServerIp);
+            Controls.Add(_txtServerPort); y += 44;
+
+            _lblError = new Label { Font = ThemeManager.GetFont(9f), ForeColor = p.Error, BackColor = Color.Transparent, Location = new Point(x, y), Size = new Size(w, 34) };
+            Controls.Add(_lblError);
+
+            var ok = new ShardButton { Text = "Save", Style = ButtonStyle.Accent, Location = new Point(x + w - 110, 346), Size = new Size(110, 38) };
+            ok.Click += (s, e) => Save();
+            var cancel = new ShardButton { Text = "Cancel", Style = ButtonStyle.Secondary, Location = new Point(x + w - 230, 346), Size = new Size(110, 38) };
+            cancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
+            Controls.Add(ok);
+            Controls.Add(cancel);
+        }
+
+        private static Label Caption(string text, int x, int y)
+        {
+            return new Label { Text = text, Font = ThemeManager.GetFont(8.5f, true), ForeColor = ThemeManager.Colors.TextSecondary, BackColor = Color.Transparent, Location = new Point(x, y), Size = new Size(240, 18) };
+        }
+
+        private void ShowSize()
+        {
+            _lblSize.Text = (_size.Value * 10) + "%";
+        }
+
+        private void Save()
+        {
+            if (!int.TryParse(_txtServerPort.Text.Trim(), out int port) || port <= 0 || port > 65535)
+            {
+                _lblError.Text = "The server port must be a number from 1 to 65535.";
+                return;
+            }
+            _config.Theme = (AppTheme)_cmbTheme.SelectedIndex;
+            _config.FontScale = _size.Value / 10f;
+            _config.ServerIp = _txtServerIp.Text.Trim();
+            _config.ServerPort = port;
+            _config.Save();
+            DialogResult = DialogResult.OK;
+        }
+    }
+}
