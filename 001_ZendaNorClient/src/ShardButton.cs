@@ -10,7 +10,6 @@ namespace ZendaNor.Client
     public class ShardButton : Button
     {
         private ButtonStyle _style = ButtonStyle.Accent;
-        private bool _hover;
 
         public ShardButton()
         {
@@ -27,13 +26,15 @@ namespace ZendaNor.Client
             set { _style = value; Invalidate(); }
         }
 
-        protected override void OnMouseEnter(System.EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
-        protected override void OnMouseLeave(System.EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
+        protected override void OnMouseEnter(System.EventArgs e) { Invalidate(); base.OnMouseEnter(e); }
+        protected override void OnMouseLeave(System.EventArgs e) { Invalidate(); base.OnMouseLeave(e); }
         protected override void OnEnabledChanged(System.EventArgs e) { Invalidate(); base.OnEnabledChanged(e); }
 
         protected override void OnPaint(PaintEventArgs e)
         {
             ThemePalette p = ThemeManager.Colors;
+            // Read from the pointer itself: a modal dialog opened by a click swallows MouseLeave.
+            bool hover = ClientRectangle.Contains(PointToClient(Cursor.Position));
             Color fill, text, border;
             if (!Enabled)
             {
@@ -41,15 +42,15 @@ namespace ZendaNor.Client
             }
             else if (_style == ButtonStyle.Accent)
             {
-                fill = _hover ? p.AccentHover : p.Accent; text = p.BackgroundDeep; border = p.AccentDark;
+                fill = hover ? p.AccentHover : p.Accent; text = p.BackgroundDeep; border = p.AccentDark;
             }
             else if (_style == ButtonStyle.Danger)
             {
-                fill = _hover ? ControlPaint.Light(p.Error) : p.Error; text = Color.White; border = ControlPaint.Dark(p.Error);
+                fill = hover ? ControlPaint.Light(p.Error) : p.Error; text = Color.White; border = ControlPaint.Dark(p.Error);
             }
             else
             {
-                fill = _hover ? p.BackgroundAlt : p.Surface; text = p.TextPrimary; border = _hover ? p.Accent : p.Border;
+                fill = hover ? p.BackgroundAlt : p.Surface; text = p.TextPrimary; border = hover ? p.Accent : p.Border;
             }
 
             e.Graphics.Clear(fill);

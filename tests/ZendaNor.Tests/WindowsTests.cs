@@ -1,0 +1,114 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+using ZendaNor.Client;
+
+namespace ZendaNor.Tests
+{
+    // The windows' own parts, on the display xvfb-run gives. One class, so the theme's static state
+    // is never shared between tests running at once.
+    public class WindowsTests
+    {
+        private static T Find<T>(Control parent, Func<T, bool> match = null) where T : Control
+        {
+            return parent.Controls.OfType<T>().First(c => match == null || match(c));
+        }
+
+        [Fact]
+        public void ThemeAndScaleChangesAreAnnounced()
+        {
+            int raised = 0;
+            EventHandler count = (s, e) => raised++;
+            ThemeManager.ThemeChanged += count;
+            try
+            {
+                ThemeManager.ApplyTheme(AppTheme.Light);
+                Assert.True(ThemeManager.Colors.Background.GetBrightness() > 0.8f);
+                ThemeManager.ApplyTheme(AppTheme.System);
+                Assert.True(ThemeManager.Colors.Background.GetBrightness() < 0.2f);
+                ThemeManager.SetFontScale(1.5f);
+                using (var font = ThemeManager.GetFont(10f, bold: true))
+                {
+                    Assert.Equal(15f, font.Size);
+                    Assert.True(font.Bold);
+                }
+                Assert.Equal(3, raised);
+            }
+            finally
+            {
+                ThemeManager.ThemeChanged -= count;
+                ThemeManager.SetFontScale(1f);
+                ThemeManager.ApplyTheme(AppTheme.Dark);
+            }
+        }
+
+        [Fact]
+        public void PlaceholderIsNeverTheText()
+        {
+            using (var box = new ShardTextBox { Placeholder = "Username" })
+            {
+                int changes = 0;
+                box.TextChanged += (s, e) => changes++;
+                Assert.Equal("", box.Text);
+
+                box.Text = "alice";
+                Assert.Equal("alice", box.Text);
+                Assert.Equal(1, changes);
+                Assert.False(Find<Label>(box).Visible);
+                box.Text = "";
+                Assert.True(Find<Label>(box).Visible);
+            }
+        }
+
+        [Fact]
+        public void SettingsSaveOnlyAValidServerPort()
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientConfig.ini");
+            var config = new ClientConfig();
+            try
+            {
+                using (var form = new SettingsForm(config))
+                {
+                    form.Show();
+                    Find<ComboBox>(form).SelectedIndex = (int)AppTheme.Light;
+                    Find<TrackBar>(form).Value = 15;
+                    Find<ShardTextBox>(form, t => t.Text == config.ServerIp).Text = "localhost";
+                    ShardTextBox port = Find<ShardTextBox>(form, t => t.Text == "9500");
+                    ShardButton save = Find<ShardButton>(form, b => b.Text == "Save");
+
+                    port.Text = "70000";
+                    save.PerformClick();
+                    Assert.Equal(DialogResult.None, form.DialogResult);
+                    Assert.Equal(AppTheme.Dark, config.Theme);
+
+                    port.Text = "9600";
+                    save.PerformClick();
+                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                }
+
+                ClientConfig saved = ClientConfig.Load();
+                Assert.Equal(AppTheme.Light, saved.Theme);
+                Assert.Equal(1.5f, saved.FontScale);
+                Assert.Equal("localhost", saved.ServerIp);
+                Assert.Equal(9600, saved.ServerPort);
+                Assert.Equal(config.ClientId, saved.ClientId);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void DisplaySizeIsKeptOnlyWhenAsked()
+        {
+            using (var waited = new DisplaySizeConfirmForm(1))
+                Assert.Equal(DialogResult.Cancel, waited.ShowDialog());
+
+            using (var kept = new DisplaySizeConfirmForm(30))
+            {
+                kept.Shown += (s, e) => Find<ShardButton>(kept, b => b.Text == "Keep").PerformClick();
+                Assert.Equal(DialogResult.OK, kept.ShowDialog());
+            }
+        }
+    }
+}
