@@ -178,16 +178,15 @@ namespace ZendaNor.Client
             lock (_gate)
                 _byShardName.TryGetValue(name, out t);
 
-            // The body is read even when refused, so the sender gets to read the answer.
-            string path = Path.Combine(_shardDirectory, t != null ? name : "refused_" + Guid.NewGuid());
-            using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write))
-                Copy(s, fs, size);
             if (t == null)
             {
-                File.Delete(path);
+                // The body is read even when refused, so the sender gets to read the answer.
+                Copy(s, Stream.Null, size);
                 WriteError(s, "Shard \"" + name + "\" belongs to no accepted transfer.");
                 return;
             }
+            using (var fs = new FileStream(Path.Combine(_shardDirectory, name), FileMode.Create, FileAccess.Write))
+                Copy(s, fs, size);
 
             bool complete;
             lock (_gate)
