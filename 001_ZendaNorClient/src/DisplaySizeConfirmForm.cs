@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -24,15 +25,17 @@ namespace ZendaNor.Client
             MinimizeBox = false;
             ShowInTaskbar = false;
             BackColor = p.Background;
-            ClientSize = new Size(400, 170);
+            float fs = ThemeManager.FontScale;
+            int sc(int px) => (int)Math.Round(px * fs);
+            ClientSize = new Size(sc(400), sc(170));
 
-            Controls.Add(new Label { Text = "Keep this display size?", Font = ThemeManager.GetFont(13f, true), ForeColor = p.Accent, BackColor = Color.Transparent, Location = new Point(20, 18), Size = new Size(360, 30) });
-            _lblCount = new Label { Font = ThemeManager.GetFont(9.5f), ForeColor = p.TextSecondary, BackColor = Color.Transparent, Location = new Point(20, 56), Size = new Size(360, 40) };
+            Controls.Add(new Label { Text = "Keep this display size?", Font = ThemeManager.GetFont(13f, true), ForeColor = p.Accent, BackColor = Color.Transparent, Location = new Point(sc(20), sc(18)), Size = new Size(sc(360), sc(30)) });
+            _lblCount = new Label { Font = ThemeManager.GetFont(9.5f), ForeColor = p.TextSecondary, BackColor = Color.Transparent, Location = new Point(sc(20), sc(56)), Size = new Size(sc(360), sc(40)) };
             Controls.Add(_lblCount);
 
-            var keep = new ShardButton { Text = "Keep", Style = ButtonStyle.Accent, Location = new Point(270, 112), Size = new Size(110, 38) };
+            var keep = new ShardButton { Text = "Keep", Style = ButtonStyle.Accent, Location = new Point(sc(270), sc(112)), Size = new Size(sc(110), sc(38)) };
             keep.Click += (s, e) => { DialogResult = DialogResult.OK; };
-            var revert = new ShardButton { Text = "Revert", Style = ButtonStyle.Secondary, Location = new Point(150, 112), Size = new Size(110, 38) };
+            var revert = new ShardButton { Text = "Revert", Style = ButtonStyle.Secondary, Location = new Point(sc(150), sc(112)), Size = new Size(sc(110), sc(38)) };
             revert.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
             Controls.Add(keep);
             Controls.Add(revert);

@@ -1664,7 +1664,7 @@ namespace ZendaNor.Client
             if (IsDisposed) return;
             try
             {
-                BeginInvoke((Action)(() => SetStatus("Receive error: " + msg)));
+                BeginInvoke((Action)(() => ShowStats(string.Empty, "Receive error: " + msg)));
             }
             catch { /* window may be closing */ }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -96,6 +97,24 @@ namespace ZendaNor.Tests
                 Assert.Equal(config.ClientId, saved.ClientId);
             }
             finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void SettingsAndKeepSizePromptReadWholeAtTheLargestSize()
+        {
+            ThemeManager.SetFontScale(2f);
+            try
+            {
+                using (var settings = new SettingsForm(new ClientConfig()))
+                using (var prompt = new DisplaySizeConfirmForm(15))
+                    foreach (Form form in new Form[] { settings, prompt })
+                        foreach (Label label in form.Controls.OfType<Label>())
+                        {
+                            Size need = TextRenderer.MeasureText(label.Text, label.Font, new Size(label.Width, 0), TextFormatFlags.WordBreak);
+                            Assert.True(need.Width <= label.Width && need.Height <= label.Height && label.Bottom <= form.ClientSize.Height, label.Text);
+                        }
+            }
+            finally { ThemeManager.SetFontScale(1f); }
         }
 
         [Fact]
