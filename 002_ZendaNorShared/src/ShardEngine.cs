@@ -556,13 +556,19 @@ namespace ZendaNor.Shared
                 }
             }
 
-            CryptoEngine.DecryptFile(encPath, outputPath, password);
+            try
+            {
+                CryptoEngine.DecryptFile(encPath, outputPath, password);
 
-            string actualHash = CryptoHelper.ComputeFileSHA256(outputPath);
-            if (!string.Equals(actualHash, manifest.FileHashSHA256, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidDataException("Final file hash mismatch — file may be corrupted.");
-
-            File.Delete(encPath);
+                string actualHash = CryptoHelper.ComputeFileSHA256(outputPath);
+                if (!string.Equals(actualHash, manifest.FileHashSHA256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("Final file hash mismatch — file may be corrupted.");
+            }
+            finally
+            {
+                // The staged ciphertext goes on failure too.
+                File.Delete(encPath);
+            }
             return outputPath;
         }
 
