@@ -84,10 +84,10 @@ namespace ZendaNor.Client
             var config = new ClientConfig();
 
             // On first run the defaults, including the new ClientId, are written out at once so
-            // the identity stays the same.
+            // the identity stays the same; where the folder can't be written, they apply for this run.
             if (!File.Exists(ConfigFile))
             {
-                config.Save();
+                try { config.Save(); } catch { }
                 return config;
             }
 

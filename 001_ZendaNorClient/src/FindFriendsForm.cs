@@ -164,6 +164,8 @@ namespace ZendaNor.Client
 
         private async void DoSearch()
         {
+            // Enter in the search box still reaches here while a search runs.
+            if (_busy) return;
             // An empty query is sent as is and lists every user.
             string q = (_search.Text ?? string.Empty).Trim();   // empty -> everyone
             DirectoryClient dir = DirectoryClient.Active;

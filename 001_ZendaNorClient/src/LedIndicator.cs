@@ -26,9 +26,17 @@ public class LedIndicator : Control
                | ControlStyles.AllPaintingInWmPaint
                | ControlStyles.OptimizedDoubleBuffer, true);
         Size = new Size(24, 24);
-        // Repaints when the theme changes so the accent colour follows it; the handler is never
-        // removed, so the static event keeps this control reachable.
-        ThemeManager.ThemeChanged += (_, __) => Invalidate();
+        // Repaints when the theme changes so the accent colour follows it; the handler is
+        // removed at Dispose, so the static event doesn't keep this control reachable.
+        ThemeManager.ThemeChanged += OnThemeChanged;
+    }
+
+    private void OnThemeChanged(object sender, System.EventArgs e) => Invalidate();
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) ThemeManager.ThemeChanged -= OnThemeChanged;
+        base.Dispose(disposing);
     }
 
     protected override void OnPaint(PaintEventArgs e)

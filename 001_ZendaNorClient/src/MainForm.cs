@@ -738,7 +738,7 @@ namespace ZendaNor.Client
                 if (confirm.ShowDialog(this) != DialogResult.OK)
                 {
                     _config.FontScale = prevScale;
-                    _config.Save();
+                    try { _config.Save(); } catch { }
                     ThemeManager.SetFontScale(prevScale);
                     ApplyScaledWindowSize();
                 }
@@ -834,7 +834,7 @@ namespace ZendaNor.Client
 
             // Center of the target, nudged up to leave room for the text below.
             int cx = ctrl.Width / 2, cy = ctrl.Height / 2 - 14;
-            if (string.IsNullOrEmpty(_selectedFilePath))
+            if (!File.Exists(_selectedFilePath))
             {
                 // Radar-style drop target: three concentric rings + a center dot, instead of a folder icon.
                 int[] radii = { 44, 30, 16 };
@@ -892,7 +892,9 @@ namespace ZendaNor.Client
                 // Checkmark glyph: draw it large and centered below the text.
                 float checkmarkY    = textY + 6f;
                 // Reserve room at the bottom for the "click to change" hint.
-                float textBlockH = ThemeManager.GetFont(7.5f, false).Height + 12f;
+                float textBlockH;
+                using (var hintFont = ThemeManager.GetFont(7.5f, false))
+                    textBlockH = hintFont.Height + 12f;
                 float checkH   = Math.Max(40f, ctrl.Height - checkmarkY - textBlockH);
 
                 using (var checkFont = new Font("Segoe UI Symbol", 30f * ThemeManager.FontScale))
@@ -920,6 +922,7 @@ namespace ZendaNor.Client
         private void BuildLedGrid(int count)
         {
             if (pnlLeds == null) return;
+            if (_leds != null) foreach (var old in _leds) old.Dispose();
             pnlLeds.Controls.Clear();
             _leds = new LedIndicator[count];
             var p = ThemeManager.Colors;
@@ -1041,6 +1044,8 @@ namespace ZendaNor.Client
 
         private void SelectFile(string path)
         {
+            // A dropped folder, or a path that is gone, is not a file to send.
+            if (!File.Exists(path)) return;
             _selectedFilePath = path;
 
             // Update labels
@@ -1163,7 +1168,7 @@ namespace ZendaNor.Client
             // Remember the last recipient and peer address.
             _config.LastRecipientId = recipient;
             _config.LastPeerAddress = peerIp + ":" + peerPort;
-            _config.Save();
+            try { _config.Save(); } catch { }
 
             var cts = new CancellationTokenSource();
             _cts = cts;

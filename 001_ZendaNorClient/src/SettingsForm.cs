@@ -89,7 +89,7 @@ namespace ZendaNor.Client
             _config.FontScale = _size.Value / 10f;
             _config.ServerIp = _txtServerIp.Text.Trim();
             _config.ServerPort = port;
-            _config.Save();
+            try { _config.Save(); } catch { }
             DialogResult = DialogResult.OK;
         }
     }

@@ -57,14 +57,14 @@ namespace ZendaNor.Client
             int cy = 92;
             _txtUser  = Field(_pnlSignup, "USERNAME", x, ref cy, w, "Pick a username");
             _txtPass  = Field(_pnlSignup, "PASSWORD (shown so you can read it)", x, ref cy, w, "At least 6 characters");
-            _txtName  = Field(_pnlSignup, "FULL NAME", x, ref cy, w, "First and last name", "Alex Sample");
+            _txtName  = Field(_pnlSignup, "FULL NAME", x, ref cy, w, "First and last name");
             _txtEmail = Field(_pnlSignup, "EMAIL", x, ref cy, w, "you@example.com");
             _txtAddr  = Field(_pnlSignup, "STREET ADDRESS", x, ref cy, w, "123 Main St");
 
             var lblCityHead = new Label { Text = "CITY  /  STATE  /  ZIP", Font = ThemeManager.GetFont(8.5f, true), ForeColor = p.TextSecondary, BackColor = Color.Transparent, Location = new Point(x, cy), Size = new Size(w, 18) };
             _pnlSignup.Controls.Add(lblCityHead); cy += 20;
-            _txtCity  = new ShardTextBox { Location = new Point(x, cy), Size = new Size(170, 38), Placeholder = "City", Text = "Springfield" };
-            _txtState = new ShardTextBox { Location = new Point(x + 178, cy), Size = new Size(60, 38), Placeholder = "ST", Text = "OK" };
+            _txtCity  = new ShardTextBox { Location = new Point(x, cy), Size = new Size(170, 38), Placeholder = "City" };
+            _txtState = new ShardTextBox { Location = new Point(x + 178, cy), Size = new Size(60, 38), Placeholder = "ST" };
             _txtZip   = new ShardTextBox { Location = new Point(x + 246, cy), Size = new Size(94, 38), Placeholder = "ZIP" };
             // City, state and zip share one row: 170 + 8 + 60 + 8 + 94 = 340, which matches the
             // width w used by the full-width fields.
@@ -137,13 +137,12 @@ namespace ZendaNor.Client
             if (pass.Length < 6) { ShowError("Your password must be at least 6 characters."); return; }
             ShowError(null); SetBusy(true);
 
-            // The field values are read inside the lambda, on the pool thread, and are not copied
-            // first. This works because the form is busy and the create button is disabled until
-            // the call returns.
+            // The field values are read here, on the UI thread that owns the text boxes; the pool
+            // thread gets only the copies.
+            string email = (_txtEmail.Text ?? "").Trim(), name = (_txtName.Text ?? "").Trim(), addr = (_txtAddr.Text ?? "").Trim(),
+                   city = (_txtCity.Text ?? "").Trim(), state = (_txtState.Text ?? "").Trim(), zip = (_txtZip.Text ?? "").Trim(), phone = (_txtPhone.Text ?? "").Trim();
             RegisterResult res = await Task.Run(() =>
-                _directory.Register(user, pass, (_txtEmail.Text ?? "").Trim(), (_txtName.Text ?? "").Trim(),
-                                    (_txtAddr.Text ?? "").Trim(), (_txtCity.Text ?? "").Trim(),
-                                    (_txtState.Text ?? "").Trim(), (_txtZip.Text ?? "").Trim(), (_txtPhone.Text ?? "").Trim()));
+                _directory.Register(user, pass, email, name, addr, city, state, zip, phone));
             // The dialog may have been closed while the network call ran on the pool thread;
             // touching controls after that would throw, so the result is dropped.
             if (IsDisposed) return;
@@ -161,7 +160,6 @@ namespace ZendaNor.Client
                 return;
             }
 
-            string email = (_txtEmail.Text ?? "").Trim();
             // When the email field is empty the message falls back to a generic prompt instead of
             // showing "sent to" with a blank address.
             _lblVerifyMsg.Text = email.Length > 0 ? "We sent a 6-digit code to " + email + ". Enter it below to finish." : "Enter the 6-digit confirmation code to finish.";

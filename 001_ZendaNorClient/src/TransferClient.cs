@@ -262,7 +262,8 @@ namespace ZendaNor.Client
 
                 // 3. Read Shard File Size (8 bytes)
                 byte[] sizeBuf = new byte[8];
-                stream.Read(sizeBuf, 0, 8);
+                int got = 0;
+                while (got < 8) { int n = stream.Read(sizeBuf, got, 8 - got); if (n == 0) throw new System.IO.IOException("Server closed connection before sending the shard size."); got += n; }
                 long fileSize = BitConverter.ToInt64(sizeBuf, 0);
 
                 // 4. Read and save downloaded file bytes

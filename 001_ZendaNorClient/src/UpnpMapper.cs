@@ -139,8 +139,8 @@ namespace ZendaNor.Client
             {
                 var psi = new System.Diagnostics.ProcessStartInfo("netsh", "advfirewall firewall add rule name=\"ZendaNor P2P\" dir=in action=allow protocol=TCP localport=" + port)
                 { UseShellExecute = false, CreateNoWindow = true };
-                System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi);
-                if (p != null && !p.WaitForExit(4000)) { try { p.Kill(); } catch { } }
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+                    if (p != null && !p.WaitForExit(4000)) { try { p.Kill(); } catch { } }
             }
             catch { }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
@@ -121,6 +122,37 @@ namespace ZendaNor.Tests
                 Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(outcome));
             else
                 Assert.StartsWith("error: Decryption failed", outcome);
+        }
+
+        [Fact]
+        public void ShardSizeArrivingInTwoPiecesIsReadWhole()
+        {
+            var data = new byte[70000];
+            new Random(5).NextBytes(data);
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Task.Run(() =>
+            {
+                using (TcpClient peer = server.AcceptTcpClient())
+                using (NetworkStream s = peer.GetStream())
+                {
+                    // "DNLD_", the name's length, "a.shard"
+                    for (int got = 0; got < 16; ) got += s.Read(new byte[16], 0, 16 - got);
+                    byte[] size = BitConverter.GetBytes((long)data.Length);
+                    s.Write(size, 0, 1);
+                    s.Flush();
+                    Thread.Sleep(300);
+                    s.Write(size, 1, 7);
+                    s.Write(data, 0, data.Length);
+                }
+            });
+            var client = new TransferClient(new ClientConfig { ServerIp = "127.0.0.1", ServerPort = ((IPEndPoint)server.LocalEndpoint).Port });
+            string saved = Path.Combine(_root, "split.shard");
+            Directory.CreateDirectory(_root);
+
+            client.DownloadShard("a.shard", saved);
+            server.Stop();
+            Assert.Equal(data, File.ReadAllBytes(saved));
         }
 
         [Fact]

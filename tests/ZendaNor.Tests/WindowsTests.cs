@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using ZendaNor.Client;
@@ -128,6 +129,57 @@ namespace ZendaNor.Tests
                 kept.Shown += (s, e) => Find<ShardButton>(kept, b => b.Text == "Keep").PerformClick();
                 Assert.Equal(DialogResult.OK, kept.ShowDialog());
             }
+        }
+
+        [Fact]
+        public void SignUpRegistersOnlyWhatWasTyped()
+        {
+            var tests = new DirectoryClientTests();
+            try
+            {
+                using (var form = new SignupForm(new DirectoryClient(tests.Url)))
+                {
+                    Panel signup = (Panel)form.Controls[0], verify = (Panel)form.Controls[1];
+                    Assert.All(signup.Controls.OfType<ShardTextBox>(), box => Assert.Equal("", box.Text));
+                    form.Shown += (s, e) =>
+                    {
+                        Find<ShardTextBox>(signup, b => b.Placeholder == "Pick a username").Text = "carol";
+                        Find<ShardTextBox>(signup, b => b.Placeholder == "At least 6 characters").Text = "password1";
+                        Find<ShardButton>(signup).PerformClick();
+                    };
+                    var poll = new Timer { Interval = 50 };
+                    poll.Tick += (s, e) => { if (verify.Visible) form.Close(); };
+                    poll.Start();
+                    form.ShowDialog();
+                    poll.Dispose();
+
+                    string code = Find<Label>(verify, l => l.Text.Contains("your code is")).Text.Split(' ').Last();
+                    Assert.True(new DirectoryClient(tests.Url).VerifyCode("carol", code, out string err), err);
+                }
+                DirectoryClient bob = tests.SignedIn("bob", "Bob");
+                Assert.Equal("carol", Assert.Single(bob.SearchUsers("carol", out string error)).DisplayName);
+            }
+            finally { tests.Dispose(); }
+        }
+
+        [Fact]
+        public void DroppedFolderIsNotSelected()
+        {
+            string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientConfig.ini");
+            try
+            {
+                using (var main = new MainForm())
+                {
+                    Control left = main.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Panel>()).First(p => p.Controls.OfType<BufferedPanel>().Any(d => d.AllowDrop));
+                    BufferedPanel drop = Find<BufferedPanel>(left, d => d.AllowDrop);
+                    var folder = new DataObject(DataFormats.FileDrop, new[] { Path.GetTempPath() });
+                    typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(drop, new object[] { new DragEventArgs(folder, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+
+                    Assert.Equal("", Find<Label>(left, l => (string)l.Tag == "filename").Text);
+                }
+            }
+            finally { File.Delete(file); }
         }
     }
 }
