@@ -36,7 +36,7 @@ namespace ZendaNor.Client
             int visible = 6;
             // Six rows fit exactly. With itemH 30, the list is 180 pixels tall.
             int listH = itemH * visible;
-            int formH2 = rowH;
+            int btnRowH = rowH;
             int btnSearchW = 88;
             int btnSendW = 132;
             int btnCloseW = 84;
@@ -58,7 +58,7 @@ namespace ZendaNor.Client
             // This sum must follow the layout below gap for gap: top 14, title, 2, subtitle, 12,
             // search row, 10, list, 8, status, 10, button row, 14. Change a gap in one place and
             // you must change it in the other, or the bottom buttons clip or leave slack.
-            int formH = 14 + titleH + 2 + smallH + 12 + rowH + 10 + listH + 8 + statusH + 10 + formH2 + 14;
+            int formH = 14 + titleH + 2 + smallH + 12 + rowH + 10 + listH + 8 + statusH + 10 + btnRowH + 14;
             ClientSize = new Size(formW, formH);
             MinimumSize = new Size(330, 320);
 
@@ -105,12 +105,12 @@ namespace ZendaNor.Client
             Controls.Add(_lblStatus);
             int btnY = y + statusH + 10;
 
-            _btnSend = new ShardButton { Text = "Send Request", Style = ButtonStyle.Accent, Location = new Point(formW - pad - btnSendW, btnY), Size = new Size(btnSendW, formH2), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            _btnSend = new ShardButton { Text = "Send Request", Style = ButtonStyle.Accent, Location = new Point(formW - pad - btnSendW, btnY), Size = new Size(btnSendW, btnRowH), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             _btnSend.Click += (s, e) => SendRequest();
             Controls.Add(_btnSend);
 
             // Close sits left of Send, with an 8-pixel gap between them.
-            _btnClose = new ShardButton { Text = "Close", Style = ButtonStyle.Secondary, Location = new Point(formW - pad - btnSendW - 8 - btnCloseW, btnY), Size = new Size(btnCloseW, formH2), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            _btnClose = new ShardButton { Text = "Close", Style = ButtonStyle.Secondary, Location = new Point(formW - pad - btnSendW - 8 - btnCloseW, btnY), Size = new Size(btnCloseW, btnRowH), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             _btnClose.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
             Controls.Add(_btnClose);
 
@@ -130,7 +130,7 @@ namespace ZendaNor.Client
             float scale = ThemeManager.FontScale;
             // This scales fixed pixel offsets by the theme font scale. At scale 1.25, 11 becomes
             // 14, since 13.75 rounds to 14.
-            Func<int, int> sc = delegate (int px) { return (int)Math.Round((double)(px * scale)); };
+            Func<int, int> sc = delegate (int px) { return (int)Math.Round(px * scale); };
             UserMatch m = (UserMatch)_list.Items[e.Index];
 
             using (SolidBrush bg = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? p.BackgroundAlt : p.Surface))

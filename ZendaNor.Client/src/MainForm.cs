@@ -286,9 +286,9 @@ namespace ZendaNor.Client
                 cmbEncryption.Items.Add(p);
             cmbEncryption.SelectedIndexChanged += (s, e) =>
             {
-                if (cmbEncryption.SelectedItem is EncryptionProfile facts &&
+                if (cmbEncryption.SelectedItem is EncryptionProfile profile &&
                     lblEncHint != null)
-                    lblEncHint.Text = facts.SpeedHint;
+                    lblEncHint.Text = profile.SpeedHint;
             };
             pnlRight.Controls.Add(cmbEncryption);
             ry += 30;
@@ -463,11 +463,11 @@ namespace ZendaNor.Client
             {
                 statLineH   = lblStatLine != null && lblStatLine.Font != null ? lblStatLine.Font.Height + Sc(6) : Sc(26);
                 statStatusH = lblStatus   != null && lblStatus.Font   != null ? lblStatus.Font.Height + Sc(4)   : Sc(18);
-                int capH = lblEncCap != null ? lblEncCap.Height : Sc(14);
-                int capH2 = lblOverallCap != null ? lblOverallCap.Height : Sc(14);
+                int encCapH = lblEncCap != null ? lblEncCap.Height : Sc(14);
+                int overallCapH = lblOverallCap != null ? lblOverallCap.Height : Sc(14);
                 statCardH = Sc(12) + statLineH + Sc(8)
-                          + capH + Sc(2) + Sc(8) + Sc(12)
-                          + capH2 + Sc(2) + Sc(8) + Sc(12)
+                          + encCapH + Sc(2) + Sc(8) + Sc(12)
+                          + overallCapH + Sc(2) + Sc(8) + Sc(12)
                           + statStatusH + Sc(14);
             }
 
@@ -495,32 +495,32 @@ namespace ZendaNor.Client
             if (pnlDrop != null)
             {
                 int dropW = Math.Min(leftW - innerPad * 2, Sc(200));
-                int dropHSc = Sc(120);
+                int dropH = Sc(120);
                 int dropX = innerPad + (leftW - innerPad * 2 - dropW) / 2;
                 pnlDrop.Location = new Point(dropX, innerPad);
-                pnlDrop.Size     = new Size(dropW, dropHSc);
+                pnlDrop.Size     = new Size(dropW, dropH);
             }
 
             // "Selected File" section header sits directly below the drop zone.
             // Walk pnlLeft's own labels: section header, filename, filesize.
-            int _lblY = pnlDrop != null ? (pnlDrop.Bottom + Sc(16)) : (int)(cardH * 0.6);
+            int labelY = pnlDrop != null ? (pnlDrop.Bottom + Sc(16)) : (int)(cardH * 0.6);
             foreach (Control c in pnlLeft.Controls)
             {
                 if (c is not Label lbl) continue;
                 if ((string)lbl.Tag == "section")
                 {
-                    lbl.Location = new Point(innerPad, _lblY);
-                    _lblY += lbl.Height + Sc(4);
+                    lbl.Location = new Point(innerPad, labelY);
+                    labelY += lbl.Height + Sc(4);
                 }
                 if ((string)lbl.Tag == "filename")
                 {
-                    lbl.Location = new Point(innerPad, _lblY);
+                    lbl.Location = new Point(innerPad, labelY);
                     lbl.Size = new Size(leftW - innerPad * 2, (lbl.Font?.Height ?? Sc(18)) + Sc(4));
-                    _lblY += lbl.Height + Sc(4);
+                    labelY += lbl.Height + Sc(4);
                 }
                 if ((string)lbl.Tag == "filesize")
                 {
-                    lbl.Location = new Point(innerPad, _lblY);
+                    lbl.Location = new Point(innerPad, labelY);
                 }
             }
 
@@ -530,20 +530,20 @@ namespace ZendaNor.Client
             // at arm's length; it's what a person tells someone to connect.
             if (lblPubIp != null)
             {
-                int capHLocal = lblPubIpCap != null && lblPubIpCap.Font != null
-                              ? lblPubIpCap.Font.Height : Sc(12);
-                int ipHLocal  = lblPubIp.Font != null ? lblPubIp.Font.Height : Sc(40);
-                int blockH    = capHLocal + Sc(4) + ipHLocal + Sc(6);
+                int pubCapH = lblPubIpCap != null && lblPubIpCap.Font != null
+                            ? lblPubIpCap.Font.Height : Sc(12);
+                int pubIpH  = lblPubIp.Font != null ? lblPubIp.Font.Height : Sc(40);
+                int blockH  = pubCapH + Sc(4) + pubIpH + Sc(6);
                 int pubY = pnlLeft.Height - innerPad - blockH;
-                int minY = _lblY + Sc(10);
+                int minY = labelY + Sc(10);
                 if (pubY < minY) pubY = minY;
                 if (lblPubIpCap != null)
                 {
                     lblPubIpCap.Location = new Point(innerPad, pubY);
-                    lblPubIpCap.Size     = new Size(leftW - innerPad * 2, capHLocal + Sc(2));
+                    lblPubIpCap.Size     = new Size(leftW - innerPad * 2, pubCapH + Sc(2));
                 }
-                lblPubIp.Location = new Point(innerPad, pubY + capHLocal + Sc(4));
-                lblPubIp.Size     = new Size(leftW - innerPad * 2, ipHLocal + Sc(6));
+                lblPubIp.Location = new Point(innerPad, pubY + pubCapH + Sc(4));
+                lblPubIp.Size     = new Size(leftW - innerPad * 2, pubIpH + Sc(6));
             }
 
             // Right card — layout its children here, before DoLayout returns, so
@@ -561,28 +561,28 @@ namespace ZendaNor.Client
 
                 int contentW = pnlStats.Width - Sc(40);
                 int curPad = Sc(20);
-                int statsInnerPad = Sc(12);
+                int statsRowY = Sc(12);
 
                 lblStatLine.Size = new Size(contentW, statLineH);
-                lblStatLine.Location = new Point(curPad, statsInnerPad);
-                statsInnerPad += statLineH + Sc(8);
+                lblStatLine.Location = new Point(curPad, statsRowY);
+                statsRowY += statLineH + Sc(8);
 
-                lblEncCap.Location = new Point(curPad, statsInnerPad);
-                statsInnerPad += lblEncCap.Height + Sc(2);
+                lblEncCap.Location = new Point(curPad, statsRowY);
+                statsRowY += lblEncCap.Height + Sc(2);
 
-                pbCurrent.Location = new Point(curPad, statsInnerPad);
+                pbCurrent.Location = new Point(curPad, statsRowY);
                 pbCurrent.Size = new Size(Math.Min(contentW, Sc(260)), Sc(8));
-                statsInnerPad += Sc(8) + Sc(12);
+                statsRowY += Sc(8) + Sc(12);
 
-                lblOverallCap.Location = new Point(curPad, statsInnerPad);
-                statsInnerPad += lblOverallCap.Height + Sc(2);
+                lblOverallCap.Location = new Point(curPad, statsRowY);
+                statsRowY += lblOverallCap.Height + Sc(2);
 
-                pbTransfer.Location = new Point(curPad, statsInnerPad);
+                pbTransfer.Location = new Point(curPad, statsRowY);
                 pbTransfer.Size = new Size(Math.Min(contentW, Sc(260)), Sc(8));
-                statsInnerPad += Sc(8) + Sc(12);
+                statsRowY += Sc(8) + Sc(12);
 
                 lblStatus.Size = new Size(contentW, statStatusH);
-                lblStatus.Location = new Point(curPad, statsInnerPad);
+                lblStatus.Location = new Point(curPad, statsRowY);
             }
 
             // Buttons — anchored to the bottom.
@@ -850,17 +850,17 @@ namespace ZendaNor.Client
                 g.DrawLine(tick, cx - 50, cy, cx + 50, cy);
                 g.DrawLine(tick, cx, cy - 50, cx, cy + 50);
 
-                using (var sansFont2 = ThemeManager.GetFont(9.5f, false))
+                using (var textFont = ThemeManager.GetFont(9.5f, false))
                 using (var subFont = ThemeManager.GetFont(8f, false))
                 using (var dimText = new SolidBrush(Color.FromArgb(_dropHover ? 200 : 100, p.TextSecondary)))
                 {
                     var fmt = new StringFormat { Alignment = StringAlignment.Center };
-                    float subH2 = subFont.Height + 2f;
-                    float txtH = sansFont2.Height + 2f;
+                    float subH = subFont.Height + 2f;
+                    float txtH = textFont.Height + 2f;
                     g.DrawString(_dropHover ? "Release to select" : "Drop file here",
-                        sansFont2, dimText, new RectangleF(0, ctrl.Height - subH2 - txtH - 6f, ctrl.Width, txtH), fmt);
+                        textFont, dimText, new RectangleF(0, ctrl.Height - subH - txtH - 6f, ctrl.Width, txtH), fmt);
                     g.DrawString("or click to browse", subFont, dimText,
-                        new RectangleF(0, ctrl.Height - subH2 - 4f, ctrl.Width, subH2), fmt);
+                        new RectangleF(0, ctrl.Height - subH - 4f, ctrl.Width, subH), fmt);
                 }
             }
             else
@@ -910,10 +910,10 @@ namespace ZendaNor.Client
                 using (var subFont = ThemeManager.GetFont(7.5f, false))
                 using (var subBrush = new SolidBrush(Color.FromArgb(120, p.TextSecondary)))
                 {
-                    var fmt2 = new StringFormat { Alignment = StringAlignment.Center };
-                    float subH2 = subFont.Height + 2f;
+                    var fmt = new StringFormat { Alignment = StringAlignment.Center };
+                    float subH = subFont.Height + 2f;
                     g.DrawString("click to change", subFont, subBrush,
-                        new RectangleF(0, ctrl.Height - subH2 - 6f, ctrl.Width, subH2), fmt2);
+                        new RectangleF(0, ctrl.Height - subH - 6f, ctrl.Width, subH), fmt);
                 }
             }
         }
@@ -1186,15 +1186,15 @@ namespace ZendaNor.Client
                     var dir = DirectoryClient.Active;
                     if (dir != null)
                     {
-                        string dirErr2;
-                        QuotaInfo quota2 = dir.GetQuota(out dirErr2);
-                        if (quota2 != null && quota2.Remaining < fileSize)
+                        string dirErr;
+                        QuotaInfo quota = dir.GetQuota(out dirErr);
+                        if (quota != null && quota.Remaining < fileSize)
                         {
                             ShowStats(string.Empty,
                                 "Free tier limit reached - this file (" + FormatBytes(fileSize) +
-                                ") exceeds the " + FormatBytes(quota2.Remaining) +
+                                ") exceeds the " + FormatBytes(quota.Remaining) +
                                 " left on your free tier this month.");
-                            ShowQuotaPopup(fileSize, quota2.Remaining);
+                            ShowQuotaPopup(fileSize, quota.Remaining);
                             return;
                         }
                     }
@@ -1226,14 +1226,13 @@ namespace ZendaNor.Client
                             + "open (port-forward) TCP port 9500.  Guide: help.example/portforward.html");
                         try
                         {
-                            System.Exception captured = ex;
                             BeginInvoke((Action)(() => MessageBox.Show(this,
                                 who + " is signed in, but ZendaNor can't reach their computer to deliver the file.\n\n" +
                                 "This is almost always a router or firewall on the RECEIVING side blocking the " +
                                 "connection — not a problem on your end.\n\n" +
                                 "Fix:  the person receiving opens (port-forwards) TCP port 9500 to their PC.\n" +
                                 "Step-by-step guide:   help.example/portforward.html\n\n" +
-                                "Technical detail:  " + captured.Message,
+                                "Technical detail:  " + ex.Message,
                                 "Can't reach the recipient - ZendaNor",
                                 MessageBoxButtons.OK, MessageBoxIcon.Warning)));
                         }
